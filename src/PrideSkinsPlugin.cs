@@ -4,14 +4,11 @@ using System.Collections.Generic;
 using BepInEx;
 using BepInEx.Logging;
 using RoR2;
-using RoR2.ContentManagement;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.Rendering;
 using MonoMod.RuntimeDetour;
 using MonoMod.RuntimeDetour.HookGen;
-using RoR2.UI;
-using RoR2.UI.SkinControllers;
 using Object = System.Object;
 
 namespace PrideSkins
