@@ -111,9 +111,8 @@ namespace PrideSkins
         /// </summary>
         private static void BodyCatalogInit()
         {
-            // Awake is looked up as a public instance method. GetMethod returns null if no such
-            // method exists.
-            var mi = typeof(SkinDef).GetMethod("Awake", BindingFlags.Instance | BindingFlags.Public);
+            // Awake is looked up as an instance method, public or not: the game's is private.
+            var mi = typeof(SkinDef).GetMethod("Awake", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
 
             // While this hook is active, SkinDef.Awake runs this empty method instead of the
             // game's own code, because the original delegate is never called. CreateInstance below

@@ -107,9 +107,9 @@ namespace RoR2
 
         /// <summary>
         /// Works on the skin's fields, as the game's does, so it throws on a skin whose fields
-        /// are not set yet.
+        /// are not set yet. Private, as the game's is.
         /// </summary>
-        public void Awake()
+        private void Awake()
         {
             rendererInfos = (CharacterModel.RendererInfo[])rendererInfos.Clone();
         }
